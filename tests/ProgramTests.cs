@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace CompressImagesFromDir.Tests
+{
+    // Starts the built program as a user does: mono, a fresh working folder holding images/,
+    // standard input redirected.
+    public class ProgramTests : IDisposable
+    {
+        private const string Closing = "按任意键退出。";
+        private static readonly string BuiltExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CompressImagesFromDir.exe");
+        private readonly string work = Path.Combine(Path.GetTempPath(), "cifd-" + Guid.NewGuid().ToString("N"));
+
+        private static string Run(string dir)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + BuiltExe + "\"")
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
+            using (var p = Process.Start(info))
+            {
+                p.StandardInput.Close();
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+                return output;
+            }
+        }
+
+        private string Draw(string relative, int width, int height, bool lines = true, ImageFormat format = null)
+        {
+            var path = Path.Combine(work, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var random = new Random(width * height);
+            using (var bitmap = new Bitmap(width, height))
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.SteelBlue);
+                for (var i = 0; lines && i < 400; i++)
+                    using (var pen = new Pen(Color.FromArgb(random.Next(256), random.Next(256), random.Next(256)), 2))
+                        g.DrawLine(pen, random.Next(width), random.Next(height), random.Next(width), random.Next(height));
+                bitmap.Save(path, format ?? ImageFormat.Png);
+            }
+            return path;
+        }
+
+        private string Output(string name) => Path.Combine(work, name);
+
+        public void Dispose()
+        {
+            if (Directory.Exists(work))
+                Directory.Delete(work, true);
+        }
+
+        [Fact]
+        public void MissingImagesFolderEndsSilently()
+        {
+            Directory.CreateDirectory(work);
+            Assert.Equal("", Run(work));
+            Assert.Empty(Directory.GetFileSystemEntries(work));
+        }
+
+        [Fact]
+        public void CopiesThroughThenSkipsExistingOutputs()
+        {
+            var keep = Draw("images/keep-n.png", 50, 40);
+            var up = Draw("images/UP.JPG", 50, 40, format: ImageFormat.Jpeg);
+            var notes = Path.Combine(work, "images", "notes.txt");
+            File.WriteAllText(notes, "notes");
+
+            var output = Run(work);
+            Assert.Contains("images/keep-n.png\t-n后缀，不压缩，直接复制", output);
+            Assert.Contains("images/notes.txt的文件后缀不被支持，不压缩，直接复制", output);
+            Assert.Contains("images/UP.JPG的文件后缀不被支持，不压缩，直接复制", output);
+            Assert.EndsWith(Closing + "\n", output);
+            Assert.Equal(File.ReadAllBytes(keep), File.ReadAllBytes(Output("keep-n.jpg")));
+            Assert.Equal(File.ReadAllBytes(notes), File.ReadAllBytes(Output("notes.jpg")));
+            Assert.Equal(File.ReadAllBytes(up), File.ReadAllBytes(Output("UP.jpg")));
+
+            File.WriteAllText(Output("notes.jpg"), "earlier");
+            Assert.Equal(Closing + "\n", Run(work));
+            Assert.Equal("earlier", File.ReadAllText(Output("notes.jpg")));
+        }
+    }
+}
