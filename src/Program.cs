@@ -14,6 +14,7 @@ namespace CompressImagesFromDir
         private static string imagesDir = ConfigurationManager.AppSettings["ImagesDir"];
         private static string imageMaxWidth= ConfigurationManager.AppSettings["ImageMaxWidth"];
         private static string imageQuality = ConfigurationManager.AppSettings["ImageQuality"];
+        private static string bashPath = ConfigurationManager.AppSettings["BashPath"];
 
         static void Main(string[] args)
         {
@@ -26,6 +27,8 @@ namespace CompressImagesFromDir
                 imageMaxWidth = "1080";
             if (string.IsNullOrWhiteSpace(imageQuality))
                 imageQuality = "60";
+            if (string.IsNullOrWhiteSpace(bashPath))
+                bashPath = @"C:\Program Files\Git\git-bash.exe";
 
             // A missing source folder ends the run silently, before anything is copied or
             // converted.
@@ -109,7 +112,7 @@ namespace CompressImagesFromDir
                 // Joined with &&, so the no-resize batch runs only if the resize batch succeeds.
                 argsBuilder.Append(string.Join(@"&&", cmds));
                 argsBuilder.Append(@"""");
-                var result = ExecuteOutCmd(argsBuilder.ToString(), @"C:\Program Files\Git\git-bash.exe");
+                var result = ExecuteOutCmd(argsBuilder.ToString(), bashPath);
             }
 
             foreach (var f1 in fileList)

@@ -27,6 +27,8 @@ namespace CompressImagesFromDir.Tests
                 StandardOutputEncoding = Encoding.UTF8,
             };
             info.EnvironmentVariables["LANG"] = "C.UTF-8";
+            info.EnvironmentVariables["npm_config_yes"] = "true";
+            info.EnvironmentVariables["NODE_OPTIONS"] = "--no-experimental-fetch";
             using (var p = Process.Start(info))
             {
                 p.StandardInput.Close();
@@ -52,6 +54,15 @@ namespace CompressImagesFromDir.Tests
                 bitmap.Save(path, format ?? ImageFormat.Png);
             }
             return path;
+        }
+
+        private static int JpegWidth(string path)
+        {
+            using (var image = Image.FromFile(path))
+            {
+                Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+                return image.Width;
+            }
         }
 
         private string Output(string name) => Path.Combine(work, name);
@@ -90,6 +101,37 @@ namespace CompressImagesFromDir.Tests
             File.WriteAllText(Output("notes.jpg"), "earlier");
             Assert.Equal(Closing + "\n", Run(work));
             Assert.Equal("earlier", File.ReadAllText(Output("notes.jpg")));
+        }
+
+        [Fact]
+        public void ConvertsAndResizesWideImages()
+        {
+            var wide = Draw("images/wide.png", 1500, 400);
+            var small = Draw("images/sub/small.png", 400, 300);
+
+            Run(work);
+            Assert.Equal(1080, JpegWidth(Output("wide.jpg")));
+            Assert.Equal(400, JpegWidth(Output("small.jpg")));
+            Assert.True(new FileInfo(Output("wide.jpg")).Length < new FileInfo(wide).Length);
+            Assert.True(new FileInfo(Output("small.jpg")).Length < new FileInfo(small).Length);
+        }
+
+        [Fact]
+        public void KeepsSourceWhenConversionDoesNotPay()
+        {
+            var flat = Draw("images/flat.png", 100, 100, lines: false);
+
+            Assert.Contains("flat.jpg\t转换后没有比源文件小", Run(work));
+            Assert.Equal(File.ReadAllBytes(flat), File.ReadAllBytes(Output("flat.jpg")));
+        }
+
+        [Fact]
+        public void ReportsFailedConversion()
+        {
+            Draw("images/pic.bmp", 60, 40, format: ImageFormat.Bmp);
+
+            Assert.Contains("images/pic.bmp转换失败", Run(work));
+            Assert.False(File.Exists(Output("pic.jpg")));
         }
     }
 }
