@@ -69,8 +69,8 @@ namespace CompressImagesFromDir
                 if (f1.EndsWith(".jpg") || f1.EndsWith(".jpeg") || f1.EndsWith(".png") || f1.EndsWith(".bmp"))
                 {
                     var img = Image.FromFile(f1);
-                    // Only images wider than 1080 pixels go into the resize batch.
-                    if (img.Width > 1080)
+                    // Only images wider than ImageMaxWidth go into the resize batch.
+                    if (img.Width > int.Parse(imageMaxWidth))
                     {
                         needResizeFiles.Add(f1);
                     }

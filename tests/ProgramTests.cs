@@ -16,9 +16,9 @@ namespace CompressImagesFromDir.Tests
         private static readonly string BuiltExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CompressImagesFromDir.exe");
         private readonly string work = Path.Combine(Path.GetTempPath(), "cifd-" + Guid.NewGuid().ToString("N"));
 
-        private static string Run(string dir)
+        private static string Run(string dir, string exe = null)
         {
-            var info = new ProcessStartInfo("mono", "\"" + BuiltExe + "\"")
+            var info = new ProcessStartInfo("mono", "\"" + (exe ?? BuiltExe) + "\"")
             {
                 WorkingDirectory = dir,
                 UseShellExecute = false,
@@ -132,6 +132,21 @@ namespace CompressImagesFromDir.Tests
 
             Assert.Contains("images/pic.bmp转换失败", Run(work));
             Assert.False(File.Exists(Output("pic.jpg")));
+        }
+
+        [Fact]
+        public void ResizesToConfiguredMaxWidth()
+        {
+            Draw("images/mid.png", 1000, 500);
+            var exe = Path.Combine(work, "CompressImagesFromDir.exe");
+            File.Copy(BuiltExe, exe);
+            File.WriteAllText(exe + ".config", "<configuration><appSettings>" +
+                "<add key=\"ImagesDir\" value=\"\" /><add key=\"ImageMaxWidth\" value=\"800\" />" +
+                "<add key=\"BashPath\" value=\"bash\" /></appSettings></configuration>");
+
+            Run(work, exe);
+            using (var image = Image.FromFile(Output("mid.jpg")))
+                Assert.Equal(new Size(800, 400), image.Size);
         }
     }
 }
