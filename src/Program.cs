@@ -161,6 +161,9 @@ namespace CompressImagesFromDir
                 //不显示命令行窗口
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
+                // Standard error is read in the background, so a converter that writes much to it
+                // cannot fill the pipe and block.
+                p.BeginErrorReadLine();
                 p.StandardInput.AutoFlush = true;
                 // Standard input is redirected, so this line is the only input the shell receives.
                 p.StandardInput.WriteLine("exit");

@@ -32,10 +32,13 @@ namespace CompressImagesFromDir.Tests
             using (var p = Process.Start(info))
             {
                 p.StandardInput.Close();
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
+                var output = p.StandardOutput.ReadToEndAsync();
+                var exited = p.WaitForExit(300000);
+                if (!exited)
+                    p.Kill();
+                Assert.True(exited, "the program hung");
                 Assert.Equal(0, p.ExitCode);
-                return output;
+                return output.Result;
             }
         }
 
@@ -140,9 +143,13 @@ namespace CompressImagesFromDir.Tests
             Draw("images/mid.png", 1000, 500);
             var exe = Path.Combine(work, "CompressImagesFromDir.exe");
             File.Copy(BuiltExe, exe);
+            // A shell that first writes more to standard error than a pipe holds.
+            var noisyBash = Path.Combine(work, "noisy-bash");
+            File.WriteAllText(noisyBash, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\nexec bash \"$@\"\n");
+            Process.Start("chmod", "+x " + noisyBash).WaitForExit();
             File.WriteAllText(exe + ".config", "<configuration><appSettings>" +
                 "<add key=\"ImagesDir\" value=\"\" /><add key=\"ImageMaxWidth\" value=\"800\" />" +
-                "<add key=\"BashPath\" value=\"bash\" /></appSettings></configuration>");
+                "<add key=\"BashPath\" value=\"" + noisyBash + "\" /></appSettings></configuration>");
 
             Run(work, exe);
             using (var image = Image.FromFile(Output("mid.jpg")))
