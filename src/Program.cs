@@ -47,9 +47,10 @@ namespace CompressImagesFromDir
 
                 // The output path is only the base name plus ".jpg", resolved against the working
                 // directory, so files from different subfolders with the same base name map to one
-                // output and only the first is handled.
+                // output and only the first is handled: a name already taken by an image queued for
+                // conversion counts as an existing output.
                 FileInfo f1json = new FileInfo(name + ".jpg");
-                if (f1json.Exists)
+                if (f1json.Exists || fileList.Any(f => Path.GetFileNameWithoutExtension(f) == name))
                 {
                     continue;
                 }

@@ -111,6 +111,7 @@ namespace CompressImagesFromDir.Tests
         {
             var wide = Draw("images/wide.png", 1500, 400);
             var small = Draw("images/sub/small.png", 400, 300);
+            Draw("images/sub/wide.png", 300, 200);
 
             Run(work);
             Assert.Equal(1080, JpegWidth(Output("wide.jpg")));
