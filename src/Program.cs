@@ -79,6 +79,7 @@ namespace CompressImagesFromDir
                     {
                         noResizeFiles.Add(f1);
                     }
+                    img.Dispose();
                     fileList.Add(f1);
                     continue;
                 }
