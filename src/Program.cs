@@ -39,18 +39,18 @@ namespace CompressImagesFromDir
             var noResizeFiles = new List<string>();
 
 
-            var ff = Directory.EnumerateFiles(imagesDir, "*", SearchOption.AllDirectories);
+            var files = Directory.EnumerateFiles(imagesDir, "*", SearchOption.AllDirectories);
             var fileList = new List<string>();
-            foreach (var f1 in ff)
+            foreach (var path in files)
             {
-                var name = Path.GetFileNameWithoutExtension(f1);
+                var name = Path.GetFileNameWithoutExtension(path);
 
                 // The output path is only the base name plus ".jpg", resolved against the working
                 // directory, so files from different subfolders with the same base name map to one
                 // output and only the first is handled: a name already taken by an image queued for
                 // conversion counts as an existing output.
-                FileInfo f1json = new FileInfo(name + ".jpg");
-                if (f1json.Exists || fileList.Any(f => Path.GetFileNameWithoutExtension(f) == name))
+                FileInfo outputFile = new FileInfo(name + ".jpg");
+                if (outputFile.Exists || fileList.Any(f => Path.GetFileNameWithoutExtension(f) == name))
                 {
                     continue;
                 }
@@ -59,32 +59,32 @@ namespace CompressImagesFromDir
                 // supported image.
                 if (name.EndsWith("-n"))
                 {
-                    File.Copy(f1, f1json.FullName);
-                    Console.WriteLine(f1 + "\t-n后缀，不压缩，直接复制");
+                    File.Copy(path, outputFile.FullName);
+                    Console.WriteLine(path + "\t-n后缀，不压缩，直接复制");
                     continue;
                 }
 
 
                 // The extension check is case-sensitive, so ".JPG" or ".PNG" falls through to the
                 // plain copy below.
-                if (f1.EndsWith(".jpg") || f1.EndsWith(".jpeg") || f1.EndsWith(".png") || f1.EndsWith(".bmp"))
+                if (path.EndsWith(".jpg") || path.EndsWith(".jpeg") || path.EndsWith(".png") || path.EndsWith(".bmp"))
                 {
-                    var img = Image.FromFile(f1);
+                    var img = Image.FromFile(path);
                     // Only images wider than ImageMaxWidth go into the resize batch.
                     if (img.Width > int.Parse(imageMaxWidth))
                     {
-                        needResizeFiles.Add(f1);
+                        needResizeFiles.Add(path);
                     }
                     else
                     {
-                        noResizeFiles.Add(f1);
+                        noResizeFiles.Add(path);
                     }
                     img.Dispose();
-                    fileList.Add(f1);
+                    fileList.Add(path);
                     continue;
                 }
-                File.Copy(f1, f1json.FullName);
-                Console.WriteLine(f1 + "的文件后缀不被支持，不压缩，直接复制");
+                File.Copy(path, outputFile.FullName);
+                Console.WriteLine(path + "的文件后缀不被支持，不压缩，直接复制");
             }
             // 需要压缩的图片：指文件格式是jpg或png等格式，且尺寸较大的文件。
 
@@ -117,22 +117,22 @@ namespace CompressImagesFromDir
                 var result = ExecuteOutCmd(argsBuilder.ToString(), bashPath);
             }
 
-            foreach (var f1 in fileList)
+            foreach (var path in fileList)
             {
-                var name = Path.GetFileNameWithoutExtension(f1);
-                FileInfo f1json = new FileInfo(name + ".jpg");
+                var name = Path.GetFileNameWithoutExtension(path);
+                FileInfo outputFile = new FileInfo(name + ".jpg");
                 // Any supported image without an output file after the run is reported as failed.
-                if (!f1json.Exists)
+                if (!outputFile.Exists)
                 {
-                    Console.WriteLine(f1 + "转换失败");
+                    Console.WriteLine(path + "转换失败");
                     continue;
                 }
-                FileInfo i1 = new FileInfo(f1);
+                FileInfo sourceFile = new FileInfo(path);
                 // An equal size also counts as no gain, so the original overwrites the output.
-                if (f1json.Length >= i1.Length)
+                if (outputFile.Length >= sourceFile.Length)
                 {
-                    Console.WriteLine(f1json.Name + "\t转换后没有比源文件小，因此删除转换后的文件，直接复制源文件");
-                    i1.CopyTo(f1json.FullName, true);
+                    Console.WriteLine(outputFile.Name + "\t转换后没有比源文件小，因此删除转换后的文件，直接复制源文件");
+                    sourceFile.CopyTo(outputFile.FullName, true);
                     continue;
                 }
             }
@@ -146,12 +146,12 @@ namespace CompressImagesFromDir
             catch { }
         }
 
-        public static string ExecuteOutCmd(string argument, string applocaltion)
+        public static string ExecuteOutCmd(string argument, string application)
         {
             using (Process p = new Process())
             {
                 p.StartInfo.Arguments = argument;
-                p.StartInfo.FileName = applocaltion;
+                p.StartInfo.FileName = application;
                 //不使用操作系统的默认方法来执行
                 p.StartInfo.UseShellExecute = false;
                 //向Process传出输入流
