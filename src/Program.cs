@@ -114,7 +114,7 @@ namespace CompressImagesFromDir
                 // Joined with &&, so the no-resize batch runs only if the resize batch succeeds.
                 argsBuilder.Append(string.Join(@"&&", cmds));
                 argsBuilder.Append(@"""");
-                var result = ExecuteOutCmd(argsBuilder.ToString(), bashPath);
+                ExecuteOutCmd(argsBuilder.ToString(), bashPath);
             }
 
             foreach (var path in fileList)
@@ -141,7 +141,7 @@ namespace CompressImagesFromDir
             // ReadKey throws when the console input is redirected, so the pause is skipped then.
             try
             {
-                var status = Console.ReadKey().Key;
+                Console.ReadKey();
             }
             catch { }
         }
